@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceProcess;
+
+namespace Controlador.Managers
+{
+    /// <summary>
+    /// Starts and stops Windows services by name. An empty name list means the built-in default
+    /// prefixes.
+    /// </summary>
+    public class ServiceManager
+    {
+        private readonly UIManager helper;
+
+        public ServiceManager(UIManager helper)
+        {
+            this.helper = helper;
+        }
+
+        public void IniciarServicos(IEnumerable<string> nomes)
+        {
+            foreach (ServiceController sc in ObterServicosPorNome(nomes))
+            {
+                if (sc.Status == ServiceControllerStatus.Stopped)
+                {
+                    try
+                    {
+                        helper.DefinirStatus("Iniciando serviço " + sc.ServiceName + "... Aguarde");
+                        sc.Start();
+                        // The wait for Running is 120 seconds. A timeout is swallowed, and the
+                        // loop moves on to the next service.
+                        sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(120));
+                    }
+                    catch { }
+                }
+            }
+        }
+
+        public void PararServicos(IEnumerable<string> nomes)
+        {
+            foreach (ServiceController sc in ObterServicosPorNome(nomes))
+            {
+                // The try covers reading Status as well as stopping, so an error from either one
+                // falls through to killing the process.
+                try
+                {
+                    if (sc.Status == ServiceControllerStatus.Running)
+                    {
+                        helper.DefinirStatus("Parando serviço " + sc.ServiceName);
+                        sc.Stop();
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                    }
+                }
+                catch
+                {
+                    // Takes the executable name from the last segment of ImagePath. If the path is
+                    // quoted or has arguments, that segment may include them.
+                    var arquivoServico = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\" + sc.ServiceName)
+                        .GetValue("ImagePath").ToString()
+                        .Split('\\').Last();
+
+                    // Waits at most 6 seconds for taskkill to finish, then at most 30 more for the
+                    // service to report Stopped.
+                    System.Diagnostics.Process.Start("taskkill", "/im " + arquivoServico + " /f").WaitForExit(6000);
+
+                    try
+                    {
+                        sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                    }
+                    catch { }
+                }
+            }
+        }
+
+        public IEnumerable<ServiceController> ObterServicosPorNome(IEnumerable<string> nomes)
+        {
+            // An empty list selects the default services by prefix. A non-empty list is matched by
+            // exact name, ignoring case.
+            if (nomes.Count() == 0)
+            {
+                return ObterServicosPadrao();
+            }
+
+            List<ServiceController> servicos = new List<ServiceController>();
+
+            foreach (var nome in nomes)
+            {
+                // Names that match no installed service are skipped without any error.
+                var servico = ServiceController.GetServices().Where(f => f.ServiceName.ToUpper() == nome.ToUpper());
+
+                if (servico.Count() > 0)
+                {
+                    servicos.AddRange(servico);
+                }
+
+            }
+
+            return servicos;
+        }
+
+        private IEnumerable<ServiceController> ObterServicosPadrao()
+        {
+            List<ServiceController> servicos = new List<ServiceController>();
+
+            // Each entry is a prefix, so overlapping entries such as MXSPEDIDOVENDA and
+            // MXSPEDIDOVENDAMEDICAMENTO add the same service twice.
+            List<string> servicosPadrao = new List<string>() { "PESALESSERVICE", "MXSPEDIDOVENDA", "MXSSERVICOMONITOR", "MXSPROCESSADORFOTOS", "MXSPRONTAENTREGA",
+                "MXSPEDIDOVENDAMEDICAMENTO", "MXSCATALOGOSV", "MXSGUARDIAO", "MAXIMAGUARDIÃO", "MAXIMAGUARDIAO"};
+
+            foreach (var nome in servicosPadrao)
+            {
+                var servico = ServiceController.GetServices().Where(f => f.ServiceName.ToUpper().StartsWith(nome.ToUpper()));
+
+                if (servico.Count() > 0)
+                {
+                    servicos.AddRange(servico);
+                }
+            }
+
+            return servicos;
+        }
+
+        /// <summary>
+        /// First throws if any name is not installed. Status is read once, when GetServices runs.
+        /// </summary>
+        public bool AlgumRodando(IEnumerable<string> servicos)
+        {
+            List<ServiceController> listaServicos = new List<ServiceController>();
+            
+            foreach (var servico in servicos)
+            {
+                listaServicos.Add(ServiceController.GetServices().First(s => s.ServiceName.ToUpper() == servico.ToUpper()));
+            }
+
+            return listaServicos.Where(s => s.Status == ServiceControllerStatus.Running).Count() > 0;
+        }
+
+
+    }
+}
