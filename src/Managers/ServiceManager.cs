@@ -103,8 +103,8 @@ namespace Controlador.Managers
         {
             List<ServiceController> servicos = new List<ServiceController>();
 
-            // Each entry is a prefix, so overlapping entries such as MXSPEDIDOVENDA and
-            // MXSPEDIDOVENDAMEDICAMENTO add the same service twice.
+            // Each entry is a prefix; a service that overlapping entries such as MXSPEDIDOVENDA
+            // and MXSPEDIDOVENDAMEDICAMENTO both match is listed once.
             List<string> servicosPadrao = new List<string>() { "PESALESSERVICE", "MXSPEDIDOVENDA", "MXSSERVICOMONITOR", "MXSPROCESSADORFOTOS", "MXSPRONTAENTREGA",
                 "MXSPEDIDOVENDAMEDICAMENTO", "MXSCATALOGOSV", "MXSGUARDIAO", "MAXIMAGUARDIÃO", "MAXIMAGUARDIAO"};
 
@@ -118,7 +118,7 @@ namespace Controlador.Managers
                 }
             }
 
-            return servicos;
+            return servicos.GroupBy(s => s.ServiceName).Select(s => s.First());
         }
 
         /// <summary>
