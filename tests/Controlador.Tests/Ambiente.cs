@@ -80,6 +80,21 @@ namespace Controlador.Tests
             File.WriteAllText(ArquivoBanco, new JObject { ["Tables"] = Tabelas }.ToString());
         }
 
+        /// <summary>
+        /// Changes the tables of the database file as it is now.
+        /// </summary>
+        public static void Alterar(Action<JObject> mudanca)
+        {
+            var banco = Banco();
+            mudanca((JObject)banco["Tables"]);
+            File.WriteAllText(ArquivoBanco, banco.ToString());
+        }
+
+        public static void Adicionar(string tabela, params string[] linhas)
+        {
+            Alterar(t => ((JArray)t[tabela]["Rows"]).Add(Tabela("-", linhas)["Rows"].Children()));
+        }
+
         public static JObject Banco()
         {
             return JObject.Parse(File.ReadAllText(ArquivoBanco));
