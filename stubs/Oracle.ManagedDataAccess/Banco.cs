@@ -245,7 +245,7 @@ namespace Oracle.ManagedDataAccess.Client
                 throw new Exception("ORA-00937: not a single-group group function");
             var valores = linhas.Select(l => Valor(l, m.Groups[1].Value)).Where(v => v != null).ToList();
             valores.Sort(Comparar);
-            return valores.Count == 0 ? DBNull.Value : valores.Last();
+            return valores.LastOrDefault();
         }
 
         private List<Linha> Origem()

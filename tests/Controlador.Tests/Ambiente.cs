@@ -27,7 +27,7 @@ namespace Controlador.Tests
 
         public readonly frmPrincipal Form = new frmPrincipal();
         public readonly ControladorManager Controlador;
-        public readonly JObject Tabelas = new JObject
+        private static readonly JObject Tabelas = new JObject
         {
             ["DBA_USERS"] = Tabela("USERNAME,PASSWORD,ACCOUNT_STATUS", "SYS,oracle,OPEN", "MXSPEDIDOVENDA1,x,OPEN", "MXMASALESUSR2A,x,OPEN", "MXSBLOQUEADO,x,LOCKED", "OUTRO,x,OPEN"),
             ["ALL_TRIGGERS"] = Tabela("OWNER,TRIGGER_NAME,STATUS", "MXSPEDIDOVENDA1,TRG_A,ENABLED", "MXSPEDIDOVENDA1,TRG_B,DISABLED", "MXMASALESUSR2A,TRG_C,DISABLED", "MXSBLOQUEADO,TRG_D,DISABLED", "OUTRO,TRG_E,DISABLED"),
@@ -51,8 +51,8 @@ namespace Controlador.Tests
                 service_name = "ORCL"
             }));
             File.WriteAllText(ArquivoServicos, JsonConvert.SerializeObject(servicos.Split(',').ToDictionary(s => s.Split('=')[0], s => s.Split('=')[1])));
+            File.WriteAllText(ArquivoBanco, new JObject { ["Tables"] = Tabelas }.ToString());
             Controlador = new ControladorManager(new UIManager(Form));
-            Gravar();
         }
 
         /// <summary>
@@ -67,17 +67,9 @@ namespace Controlador.Tests
             execucao.GetAwaiter().GetResult();
         }
 
-        public static JObject Tabela(string colunas, params string[] linhas)
+        private static JObject Tabela(string colunas, params string[] linhas)
         {
             return new JObject { ["Columns"] = new JArray(colunas.Split(',')), ["Rows"] = new JArray(linhas.Select(l => new JArray(l.Split(',')))) };
-        }
-
-        /// <summary>
-        /// Writes Tabelas as the database file; call it again after changing them.
-        /// </summary>
-        public void Gravar()
-        {
-            File.WriteAllText(ArquivoBanco, new JObject { ["Tables"] = Tabelas }.ToString());
         }
 
         /// <summary>
@@ -92,7 +84,7 @@ namespace Controlador.Tests
 
         public static void Adicionar(string tabela, params string[] linhas)
         {
-            Alterar(t => ((JArray)t[tabela]["Rows"]).Add(Tabela("-", linhas)["Rows"].Children()));
+            Alterar(t => ((JArray)t[tabela]["Rows"]).Add(linhas.Select(l => new JArray(l.Split(',')))));
         }
 
         public static JObject Banco()
