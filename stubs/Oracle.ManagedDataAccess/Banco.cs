@@ -93,7 +93,7 @@ namespace Oracle.ManagedDataAccess.Client
             if (Regex.IsMatch(sql, @"^(GRANT|ALTER\s+USER|CREATE\s+(UNIQUE\s+)?INDEX|ALTER\s+TABLE)\s", Opcoes))
                 return new Resultado();
 
-            tokens = Regex.Matches(sql, @"'(?:[^']|'')*'|:\w+|[\w$#]+(?:\.[\w$#*]+)*|<>|!=|>=|<=|\S").Cast<Match>().Select(t => t.Value).ToList();
+            tokens = Regex.Matches(sql, @"'(?:[^']|'')*'|:\w+|[\w$#]+(?:\.[\w$#*]+)*|<>|!=|\S").Cast<Match>().Select(t => t.Value).ToList();
             if (Aceitar("INSERT"))
                 return Insert();
             if (Aceitar("UPDATE"))
@@ -219,9 +219,7 @@ namespace Oracle.ManagedDataAccess.Client
             {
                 Esperar("BY");
                 string coluna = Proximo();
-                bool decrescente = Aceitar("DESC");
-                Aceitar("ASC");
-                linhas.Sort((a, b) => (decrescente ? -1 : 1) * Comparar(Valor(a, coluna), Valor(b, coluna)));
+                linhas.Sort((a, b) => Comparar(Valor(a, coluna), Valor(b, coluna)));
             }
             Fim();
 
@@ -331,10 +329,6 @@ namespace Oracle.ManagedDataAccess.Client
                     case "=": return c == 0;
                     case "<>":
                     case "!=": return c != 0;
-                    case "<": return c < 0;
-                    case ">": return c > 0;
-                    case "<=": return c <= 0;
-                    case ">=": return c >= 0;
                     default: throw new Exception("ORA-00920: invalid relational operator");
                 }
             };
@@ -355,7 +349,7 @@ namespace Oracle.ManagedDataAccess.Client
         }
 
         /// <summary>
-        /// The value of one token: a 'literal', a :parameter, a number, NULL or a column of the row.
+        /// The value of one token: a 'literal', a :parameter, a whole number or a column of the row.
         /// </summary>
         private object Valor(Linha linha, string token)
         {
@@ -365,9 +359,7 @@ namespace Oracle.ManagedDataAccess.Client
             if (token.StartsWith(":"))
                 return Parametro(token.Substring(1));
             if (char.IsDigit(token[0]))
-                return token.Contains(".") ? (object)decimal.Parse(token, CultureInfo.InvariantCulture) : long.Parse(token);
-            if (token.ToUpper() == "NULL")
-                return null;
+                return long.Parse(token);
             if (linha != null && linha.TryGetValue(token, out valor))
                 return valor;
             throw new Exception("ORA-00904: \"" + token.ToUpper() + "\": invalid identifier");
