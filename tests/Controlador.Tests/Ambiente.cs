@@ -99,8 +99,7 @@ namespace Controlador.Tests
         {
             var t = Banco()["Tables"][tabela];
             var colunas = t["Columns"].Select(c => (string)c).ToList();
-            return t["Rows"].Select(r => colunas.Select((c, i) => new { c, v = r[i].Type == JTokenType.Date ? ((DateTime)r[i]).ToString("o") : (string)r[i] })
-                .ToDictionary(p => p.c, p => p.v)).ToList();
+            return t["Rows"].Select(r => colunas.Select((c, i) => new { c, v = (string)r[i] }).ToDictionary(p => p.c, p => p.v)).ToList();
         }
 
         /// <summary>
