@@ -568,14 +568,15 @@ namespace Controlador.Managers
                     return;
                 
                 dbCommand.Parameters.Clear();
-                // This single binding serves every :DTMODIFICACAO below. The driver binds by
-                // position by default, so each placeholder occurrence in the PL/SQL may need its
-                // own parameter.
-                dbCommand.Parameters.Add(new OracleParameter(":DTMODIFICACAO", thisDay));
 
                 dbCommand.CommandText = "SELECT COUNT(*) FROM " + owner + ".MXSCLIENT";
 
                 var count = Convert.ToInt32(dbCommand.ExecuteScalar().ToString());
+
+                // This single binding serves every :DTMODIFICACAO below. The driver binds by
+                // position by default, so each placeholder occurrence in the PL/SQL may need its
+                // own parameter.
+                dbCommand.Parameters.Add(new OracleParameter(":DTMODIFICACAO", thisDay));
 
                 // Clients are resent only when MXSCLIENT has fewer than 30000 rows. Each loop
                 // handles at most 10000 rows and commits after every row.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceProcess;
+using System.Text.RegularExpressions;
 
 namespace Controlador.Managers
 {
@@ -54,15 +55,18 @@ namespace Controlador.Managers
                 }
                 catch
                 {
-                    // Takes the executable name from the last segment of ImagePath. If the path is
-                    // quoted or has arguments, that segment may include them.
-                    var arquivoServico = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\" + sc.ServiceName)
-                        .GetValue("ImagePath").ToString()
+                    // Takes the executable name from the last segment of ImagePath's path: a quoted
+                    // path ends at its closing quote, an unquoted one at ".exe" before any arguments.
+                    string imagem;
+                    using (var chave = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\" + sc.ServiceName))
+                        imagem = chave.GetValue("ImagePath").ToString();
+                    var arquivoServico = (imagem.StartsWith("\"") ? imagem.Split('"')[1] : Regex.Replace(imagem, @"(\.exe)\s.*$", "$1", RegexOptions.IgnoreCase))
                         .Split('\\').Last();
 
                     // Waits at most 6 seconds for taskkill to finish, then at most 30 more for the
                     // service to report Stopped.
-                    System.Diagnostics.Process.Start("taskkill", "/im " + arquivoServico + " /f").WaitForExit(6000);
+                    using (var taskkill = System.Diagnostics.Process.Start("taskkill", "/im \"" + arquivoServico + "\" /f"))
+                        taskkill.WaitForExit(6000);
 
                     try
                     {

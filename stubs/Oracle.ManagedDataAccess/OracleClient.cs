@@ -92,10 +92,15 @@ namespace Oracle.ManagedDataAccess.Client
 
         private Resultado Executar()
         {
-            // Parameters are bound by name, with or without the leading colon.
+            // Parameters are bound by name, with or without the leading colon. As the driver does,
+            // a parameter that the statement has no placeholder for is an error.
             var valores = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             foreach (var p in Parameters.Itens)
+            {
+                if (!Regex.IsMatch(CommandText, ":" + p.ParameterName.TrimStart(':') + @"\b", RegexOptions.IgnoreCase))
+                    throw new Exception("ORA-01036: illegal variable name/number");
                 valores[p.ParameterName.TrimStart(':')] = p.Value;
+            }
             return Banco.Executar(connection.Arquivo, CommandText, valores);
         }
 
