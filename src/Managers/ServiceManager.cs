@@ -57,9 +57,10 @@ namespace Controlador.Managers
                 {
                     // Takes the executable name from the last segment of ImagePath's path: a quoted
                     // path ends at its closing quote, an unquoted one at ".exe" before any arguments.
+                    // With no key or ImagePath the name is empty, taskkill rejects it and the wait follows.
                     string imagem;
                     using (var chave = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\" + sc.ServiceName))
-                        imagem = chave.GetValue("ImagePath").ToString();
+                        imagem = chave?.GetValue("ImagePath")?.ToString() ?? "";
                     var arquivoServico = (imagem.StartsWith("\"") ? imagem.Split('"')[1] : Regex.Replace(imagem, @"(\.exe)\s.*$", "$1", RegexOptions.IgnoreCase))
                         .Split('\\').Last();
 
