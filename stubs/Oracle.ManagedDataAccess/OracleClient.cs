@@ -97,9 +97,10 @@ namespace Oracle.ManagedDataAccess.Client
             var valores = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             foreach (var p in Parameters.Itens)
             {
-                if (!Regex.IsMatch(CommandText, ":" + p.ParameterName.TrimStart(':') + @"\b", RegexOptions.IgnoreCase))
+                var nome = p.ParameterName.TrimStart(':');
+                if (!Regex.IsMatch(CommandText, ":" + nome + @"\b", RegexOptions.IgnoreCase))
                     throw new Exception("ORA-01036: illegal variable name/number");
-                valores[p.ParameterName.TrimStart(':')] = p.Value;
+                valores[nome] = p.Value;
             }
             return Banco.Executar(connection.Arquivo, CommandText, valores);
         }
